@@ -219,7 +219,7 @@ namespace PingScan
 
                     long prefix = Convert.ToInt64(prefixStr, 16);                                  // ConvertoInt64 From Base16(i.e 080500) to Base10(525568)
 
-                    MacPrefixDB.Add(prefix, label);                                                  // Key uint64 (525568), Vendors (CIMSYS INC)
+                    MacPrefixDB[prefix] = label;                                                     // Key uint64 (525568), Vendors (CIMSYS INC); a repeated prefix keeps its last label
                 }
             }
 
