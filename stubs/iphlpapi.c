@@ -17,7 +17,7 @@ int SendARP(uint32_t DestIP, uint32_t SrcIP, void *pMacAddr, uint32_t *PhyAddrLe
 {
     struct in_addr dest = { .s_addr = DestIP };
     char want[INET_ADDRSTRLEN], line[256], ip[64], hw[64];
-    unsigned int type, flags, mac[6];
+    unsigned int flags, mac[6];
     int found = 0;
     FILE *arp;
 
@@ -26,7 +26,7 @@ int SendARP(uint32_t DestIP, uint32_t SrcIP, void *pMacAddr, uint32_t *PhyAddrLe
     if ((arp = fopen("/proc/net/arp", "r")) == NULL)
         return ERROR_BAD_NET_NAME;
     while (!found && fgets(line, sizeof line, arp) != NULL)
-        found = sscanf(line, "%63s %x %x %63s", ip, &type, &flags, hw) == 4
+        found = sscanf(line, "%63s %*x %x %63s", ip, &flags, hw) == 3
                 && strcmp(ip, want) == 0 && (flags & ATF_COM)
                 && sscanf(hw, "%x:%x:%x:%x:%x:%x", &mac[0], &mac[1], &mac[2], &mac[3], &mac[4], &mac[5]) == 6;
     fclose(arp);
