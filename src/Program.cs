@@ -88,7 +88,7 @@ namespace PingScan
             {
                 // Each iteration makes its own Ping so that parallel sends never share one
                 // instance.
-                Ping pingSender = new Ping();               // creo un Ping per l'indirizzo
+                using Ping pingSender = new Ping();         // creo un Ping per l'indirizzo
                 PingReply reply;
                 var ipAddr = IPAddress.Parse($"{ipPrefix}{i}");
                 // The call blocks for up to 200 ms, which bounds how long an unanswered address
@@ -106,12 +106,13 @@ namespace PingScan
                     string noDashMac = strMac.Replace("-", "");                    // rimuove i dash  
                     // Takes the first three bytes as text, e.g. "00-F1-C6", strips the dashes and
                     // parses hex to 61894, the same form the loader uses for its keys. When no
-                    // entry matches, vendor stays null and prints as empty brackets.
-                    long uint64Prefix = Convert.ToInt64(strMac.Substring(0, 8).Replace("-", ""), 16);
+                    // entry matches, or there is no MAC (-1), vendor stays null and prints as empty
+                    // brackets.
+                    long uint64Prefix = strMac.Length > 0 ? Convert.ToInt64(strMac.Substring(0, 8).Replace("-", ""), 16) : -1;
                     String vendor;
                     MacPrefixDB.TryGetValue(uint64Prefix, out vendor);
 
-                    String tmpStr = strMac.Substring(0, 8);
+                    String tmpStr = strMac.Substring(0, Math.Min(strMac.Length, 8));
 
                     // If two threads add the same prefix at once, TryAdd keeps the first one and
                     // the second call returns false.
@@ -152,8 +153,8 @@ namespace PingScan
 
 
         /// <summary>
-        /// Asks the operating system to resolve the address by ARP into a six-byte buffer. If
-        /// nothing is written, the buffer is returned as six zero bytes.
+        /// Asks the operating system to resolve the address by ARP into a six-byte buffer. If the
+        /// call fails, PhysicalAddress.None (no bytes) is returned.
         /// </summary>
         public static PhysicalAddress GetMacAddress(IPAddress ipAddress)    // Di quella scheda che ha effettuato il PING
         {
@@ -161,7 +162,8 @@ namespace PingScan
             byte[] macAddr = new byte[6];
             // Packs the four address bytes into an int in their existing order, which is the byte
             // layout the native call expects.
-            SendARP(BitConverter.ToInt32(ipAddress.GetAddressBytes(), 0), 0, macAddr, ref addrLen);       // Invoca " DLL" SendARP(...)
+            if (SendARP(BitConverter.ToInt32(ipAddress.GetAddressBytes(), 0), 0, macAddr, ref addrLen) != 0)       // Invoca " DLL" SendARP(...)
+                return PhysicalAddress.None;
             return new PhysicalAddress(macAddr);
         }
 
@@ -187,8 +189,8 @@ namespace PingScan
 
                     long prefix = Convert.ToInt64(prefixStr, 16);                                  // ConvertoInt64 From Base16 to Base10
 
-                    // Add throws if the same prefix appears twice.
-                    MacPrefixDB.Add(prefix, label);
+                    // A repeated prefix keeps its last label.
+                    MacPrefixDB[prefix] = label;
                 }
             }
 

@@ -19,7 +19,7 @@ check() { # description, extended regex that a line of the output must match
 check 'header names the /24' '^Scansione Indirizzi IP rete 10\.213\.77\.0/24$'
 check 'known prefix: MAC and vendor' '^10\.213\.77\.10 +00-0C-29-AA-00-10  \[VMware\]  pc-vmware$'
 check 'unknown prefix and no name' '^10\.213\.77\.20 +02-00-00-AA-00-20  \[\]  Unknow HostName$'
-check 'own address: no ARP entry gives six zero bytes' "^10\.213\.77\.1 +00-00-00-00-00-00  \[.*\]  $(hostname)$"
+check 'own address: no ARP entry gives no MAC and no vendor' "^10\.213\.77\.1 +\[\]  $(hostname)$"
 check 'closing line' '^Scansione Completata$'
 lines=$(grep -c '^10\.213\.77\.' <<< "$out")
 [ "$lines" -eq 3 ]; tally "$lines host lines, not 3 (one per live address)" $?
