@@ -112,12 +112,12 @@ namespace PingScan
                     String vendor;
                     MacPrefixDB.TryGetValue(uint64Prefix, out vendor);
 
-                    String tmpStr = strMac.Substring(0, Math.Min(strMac.Length, 8));
+                    String strOui = strMac.Substring(0, Math.Min(strMac.Length, 8));
 
                     // If two threads add the same prefix at once, TryAdd keeps the first one and
                     // the second call returns false.
-                    if (!MacOUI.ContainsKey(tmpStr))        // Se non esiste il MAC OUI Crea una nuova chiave se non esiste
-                        MacOUI.TryAdd(tmpStr, new MacVendors { FirstMACFound = strMac, MACOUI = tmpStr, Vendors = "" });
+                    if (!MacOUI.ContainsKey(strOui))        // Se non esiste il MAC OUI Crea una nuova chiave se non esiste
+                        MacOUI.TryAdd(strOui, new MacVendors { FirstMACFound = strMac, MACOUI = strOui, Vendors = "" });
 
 
                     string hostName;
