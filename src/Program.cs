@@ -63,7 +63,7 @@ namespace PingScan
             // Both collections are written from many loop iterations at once, hence the concurrent
             // types.
             ConcurrentDictionary<string, MacVendors> MacOUI = new ConcurrentDictionary<string, MacVendors>();       // Hash Table
-            ConcurrentBag<IPScans> IpAddr = new ConcurrentBag<IPScans>();                                          // CriticalCollections
+            ConcurrentBag<IPScans> ScanResults = new ConcurrentBag<IPScans>();                                      // CriticalCollections
 
             PingOptions pingOptions = new PingOptions() { DontFragment = true };                        // Creating the Transmission Options
 
@@ -131,7 +131,7 @@ namespace PingScan
                     catch
                     { hostName = "Unknow HostName"; }
 
-                    IpAddr.Add(new IPScans { ipAddress = ipAddr, macAddress = macAddr, hostname = hostName });
+                    ScanResults.Add(new IPScans { ipAddress = ipAddr, macAddress = macAddr, hostname = hostName });
                     // mac = [  00-F0-22  ]
                     Console.WriteLine($"{reply.Address.ToString(), -13}  {strMac}  [{vendor}]  {hostName}");
                 }
@@ -142,7 +142,7 @@ namespace PingScan
 
             // Groups the collected hosts by the same dashed three-byte prefix used as the MacOUI
             // key.
-            IEnumerable<IGrouping<string, IPScans>> GroupMac = IpAddr.GroupBy(x => BitConverter.ToString(x.macAddress.GetAddressBytes()).Substring(0, 8)); // MAC = 00-F1-C6  0-10  
+            IEnumerable<IGrouping<string, IPScans>> GroupMac = ScanResults.GroupBy(x => BitConverter.ToString(x.macAddress.GetAddressBytes()).Substring(0, 8)); // MAC = 00-F1-C6  0-10  
 
 
             Console.WriteLine("\r\nScansione Completata");
