@@ -159,7 +159,7 @@ namespace PingScan
         public static PhysicalAddress GetMacAddress(IPAddress ipAddress)    // Di quella scheda che ha effettuato il PING
         {
             int addrLen = 6;    // macaddress è di 6 bytes
-            byte[] macAddr = new byte[6];
+            byte[] macAddr = new byte[addrLen];
             // Packs the four address bytes into an int in their existing order, which is the byte
             // layout the native call expects.
             if (SendARP(BitConverter.ToInt32(ipAddress.GetAddressBytes(), 0), 0, macAddr, ref addrLen) != 0)       // Invoca " DLL" SendARP(...)
