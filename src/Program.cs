@@ -125,8 +125,7 @@ namespace PingScan
                     {
                         // Reverse lookup. Any failure falls back to a fixed text so that one host
                         // cannot stop the loop.
-                        IPHostEntry tmpEntry = Dns.GetHostEntry(ipAddr);
-                        hostName = tmpEntry.HostName;
+                        hostName = Dns.GetHostEntry(ipAddr).HostName;
                     }
                     catch
                     { hostName = "Unknow HostName"; }
